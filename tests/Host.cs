@@ -16,7 +16,8 @@ public sealed class Host : IDisposable
     private readonly StringWriter _log = new StringWriter();
     public readonly SmolCraftPlugin Plugin;
 
-    public Host(bool world = true, string cfg = null, params GameObject[] extraPrefabs)
+    /// <summary>With a port, the world is a client of the server there; without, a single-player one.</summary>
+    public Host(bool world = true, string cfg = null, int joinPort = 0, params GameObject[] extraPrefabs)
     {
         Console.SetOut(_log);
         Paths.ConfigPath = Directory.CreateTempSubdirectory("smolcraft").FullName;
@@ -30,6 +31,8 @@ public sealed class Host : IDisposable
         }
         Plugin = new GameObject("BepInEx_Manager").AddComponent<SmolCraftPlugin>();
         if (!world) return;
+        ZNet.m_isServer = joinPort == 0;
+        ZNet.m_port = joinPort;
         new GameObject("_ZNet").AddComponent<ZNet>();
         ExampleWorld.Load(extraPrefabs);
     }
@@ -69,6 +72,7 @@ public sealed class Host : IDisposable
     {
         foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null).Reverse())
             Object.Destroy(t.gameObject);
+        ZNet.m_isServer = true;
         Console.SetOut(Stdout);
     }
 }

@@ -179,9 +179,7 @@ public class JobTests
         try
         {
             Assert.True(Until(() => serverLog.Contains("World:")));
-            ZNet.m_isServer = false;
-            ZNet.m_port = port;
-            using var host = new Host();
+            using var host = new Host(joinPort: port);
             Assert.True(Until(() => host.Log.Contains("Using server SmolCraft settings")));
             Assert.Contains(serverLog, l => l.Contains("Sent SmolCraft settings to joining player."));
             Assert.Equal(0.5f, Scale("forge"));
@@ -201,8 +199,6 @@ public class JobTests
         }
         finally
         {
-            ZNet.m_isServer = true;
-            ZNet.m_port = 0;
             if (!server.HasExited) server.Kill();
         }
     }

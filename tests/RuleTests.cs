@@ -15,7 +15,7 @@ public class RuleTests
         var bench = ExampleWorld.Prefab("blastfurnace_bench", "$piece_forge", 0f, g => g.AddComponent<CraftingStation>());
         var big = ExampleWorld.Prefab("piece_bigbench", "$piece_bigbench", 0f, g => g.AddComponent<CraftingStation>());
         big.transform.localScale = new Vector3(1.2f, 1.2f, 1.2f);
-        using var host = new Host(true, null, bench, big);
+        using var host = new Host(true, null, 0, bench, big);
         Assert.Contains("[2 - Smelters, Kilns & Refineries]\n\n## Forge (blastfurnace_bench) [blastfurnace_bench] — " +
                         "size multiplier. 1.0 = vanilla, 0.4 = smallest allowed.", host.Cfg);
         Assert.Contains("## piece_bigbench [piece_bigbench]", host.Cfg);
@@ -31,7 +31,7 @@ public class RuleTests
     public void ExtraListTakesEverySeparatorAndSizeFormAndSmokingStationsKeepTheSmelterFloor()
     {
         var crate = ExampleWorld.Prefab("crate", "$piece_crate");
-        using var host = new Host(true, null, crate);
+        using var host = new Host(true, null, 0, crate);
         host.Entry<bool>("1 - General", "Smokeless Stations").Value = true;
         Frames(1);
         Assert.True(Smoke("fire_pit").IsBlocked());
@@ -52,46 +52,35 @@ public class RuleTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        ZNet.m_isServer = false;
-        ZNet.m_port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        try
+        using var host = new Host(joinPort: ((IPEndPoint)listener.LocalEndpoint).Port);
+        var receive = typeof(SmolCraftPlugin).Assembly.GetType("SmolCraft.ConfigSync")
+            .GetMethod("RPC_ReceiveConfig", BindingFlags.NonPublic | BindingFlags.Static);
+        void Receive(int version, bool enabled, bool complete)
         {
-            using var host = new Host();
-            var receive = typeof(SmolCraftPlugin).Assembly.GetType("SmolCraft.ConfigSync")
-                .GetMethod("RPC_ReceiveConfig", BindingFlags.NonPublic | BindingFlags.Static);
-            void Receive(int version, bool enabled, bool complete)
+            var pkg = new ZPackage();
+            pkg.Write(version);
+            pkg.Write(enabled);
+            pkg.Write(false);
+            pkg.Write(true);
+            pkg.Write(1);
+            if (complete)
             {
-                var pkg = new ZPackage();
-                pkg.Write(version);
-                pkg.Write(enabled);
-                pkg.Write(false);
-                pkg.Write(true);
-                pkg.Write(1);
-                if (complete)
-                {
-                    pkg.Write("forge");
-                    pkg.Write(0.1f);
-                }
-                receive.Invoke(null, new object[] { null, new ZPackage(pkg.GetArray()) });
-                Frames(1);
+                pkg.Write("forge");
+                pkg.Write(0.1f);
             }
-
-            Receive(2, false, true);
-            Assert.Contains("Server SmolCraft settings format v2 (expected v1).", host.Log);
-            Receive(1, false, false);
-            Assert.Contains("Bad SmolCraft settings package from server", host.Log);
-            Assert.Equal(0.7f, Scale("smelter"));
-            Assert.Equal(1f, Scale("forge"));
-
-            Receive(1, true, true);
-            Assert.Equal(0.3f, Scale("forge"));
-            Assert.Equal(0.7f, Scale("smelter"));
+            receive.Invoke(null, new object[] { null, new ZPackage(pkg.GetArray()) });
+            Frames(1);
         }
-        finally
-        {
-            ZNet.m_isServer = true;
-            ZNet.m_port = 0;
-            listener.Stop();
-        }
+
+        Receive(2, false, true);
+        Assert.Contains("Server SmolCraft settings format v2 (expected v1).", host.Log);
+        Receive(1, false, false);
+        Assert.Contains("Bad SmolCraft settings package from server", host.Log);
+        Assert.Equal(0.7f, Scale("smelter"));
+        Assert.Equal(1f, Scale("forge"));
+
+        Receive(1, true, true);
+        Assert.Equal(0.3f, Scale("forge"));
+        Assert.Equal(0.7f, Scale("smelter"));
     }
 }
