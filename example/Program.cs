@@ -42,8 +42,8 @@ while (true)
     if (commands.TryDequeue(out var command))
     {
         if (command.Trim() == "quit") break;
-        if (command.StartsWith("build ") && ExampleWorld.Place(command.Substring(6).Trim()) == null)
-            Console.WriteLine("No prefab named " + command.Substring(6).Trim());
+        var prefab = command.StartsWith("build ") ? command.Substring(6).Trim() : null;
+        if (prefab != null && ExampleWorld.Place(prefab) == null) Console.WriteLine("No prefab named " + prefab);
     }
     var world = ExampleWorld.Describe();
     if (world != shown) Console.WriteLine("World:\n" + (shown = world));
