@@ -44,8 +44,7 @@ namespace SmolCraft
         /// </summary>
         private static HarmonyMethod Hook(Type host, string name, int priority = -1)
         {
-            MethodInfo mi = AccessTools.Method(host, name);
-            var hm = new HarmonyMethod(mi);
+            var hm = new HarmonyMethod(AccessTools.Method(host, name));
             if (priority >= 0) hm.priority = priority;
             return hm;
         }
