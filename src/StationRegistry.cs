@@ -136,7 +136,7 @@ namespace SmolCraft
                 case StationCategory.CraftingStations: return "3 - Crafting Stations";
                 case StationCategory.StationUpgrades: return "4 - Station Upgrades";
                 case StationCategory.Production: return "5 - Cooking & Fermenting";
-                case StationCategory.Custom: return "6 - Custom Stations";
+                case StationCategory.Custom: return SmolCraftPlugin.CustomSection;
                 default: return "9 - Other";
             }
         }
@@ -219,9 +219,9 @@ namespace SmolCraft
                 // The default is clamped into the allowed range, so a custom entry such as 0.2 is
                 // stored as the minimum instead of failing the range check.
                 info.Scale = SmolCraftPlugin.Cfg.Bind(SectionName(category), SafeKey(prefab.name),
-                    Mathf.Clamp(defaultScale, info.MinScale, OtherScaleMax),
+                    Mathf.Clamp(defaultScale, info.MinScale, MaxScale),
                     new ConfigDescription(desc,
-                        new AcceptableValueRange<float>(info.MinScale, OtherScaleMax),
+                        new AcceptableValueRange<float>(info.MinScale, MaxScale),
                         new ConfigurationManagerAttributes { DispName = display, ShowRangeAsPercent = true }));
                 // Only bound entries are hooked, and Forget unhooks them when removing config, so
                 // a removed station leaves no handler behind.
@@ -234,7 +234,7 @@ namespace SmolCraft
             return info;
         }
 
-        private const float OtherScaleMax = 1f;
+        private const float MaxScale = 1f;
 
         // --- custom stations -----------------------------------------------------------
 
@@ -246,7 +246,7 @@ namespace SmolCraft
             {
                 var item = entry.Trim();
                 if (item.Length == 0) continue;
-                float scale = 1f;
+                float scale = DefaultVanilla;
                 var colon = item.IndexOf(':');
                 if (colon >= 0)
                 {
@@ -332,7 +332,7 @@ namespace SmolCraft
                 if (Stations.ContainsKey(name)) continue;
                 var prefab = FindPrefab(scene, name);
                 if (prefab == null) continue; // mod not installed
-                Register(prefab, prefab.GetComponent<Piece>(), StationCategory.Custom, 1f,
+                Register(prefab, prefab.GetComponent<Piece>(), StationCategory.Custom, DefaultVanilla,
                     custom: false, serverOnly: true);
             }
 
@@ -411,7 +411,7 @@ namespace SmolCraft
                 raw = server;
             else
                 raw = info.Scale != null ? info.Scale.Value : 1f;
-            return Mathf.Clamp(raw, info.MinScale, 1f);
+            return Mathf.Clamp(raw, info.MinScale, MaxScale);
         }
 
         internal static void ApplyAll()
@@ -471,7 +471,7 @@ namespace SmolCraft
                 var marker = spawners[i].transform;
                 // A spawner sitting on the root cannot be moved apart from the station, so it is
                 // skipped.
-                if (marker == root) continue;   // the spawner sits on the station itself
+                if (marker == root) continue;
                 var orig = info.SmokeOffsets[i];
                 // Dividing the vertical offset by the scale cancels out the shrink,
                 // so the smoke point keeps (more or less) vanilla height in the world.
